@@ -9,6 +9,7 @@ namespace SoundDeck
     public static class AppInfo
     {
         public const string Version = "2.1.0";
+        public const string Title = "SoundDeck " + Version;
         public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
     }
 }

@@ -294,4 +294,15 @@ namespace SoundDeck
             }
         }
     }
+
+    // The shell's IShellItem, declared in vtable order as far as GetDisplayName, the one call made.
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
+    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IShellItemLite
+    {
+        void BindToHandler(IntPtr pbc, ref Guid bhid, ref Guid riid, out IntPtr ppv);
+        void GetParent(out IntPtr ppsi);
+        void GetDisplayName(int sigdnName, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] out string ppszName);
+    }
 }

@@ -16,7 +16,7 @@ namespace SoundDeck
 {
     public partial class DeckWindow : Window
     {
-        private async Task OpenMusicPicker()
+        internal async Task OpenMusicPicker()
         {
             // Works from the cached lastSnap rather than reading again. The refresh button
             // rebuilds the whole sheet by calling this method again.
@@ -39,9 +39,9 @@ namespace SoundDeck
             listHead.Margin = new Thickness(2, 16, 0, 8);
             body.Children.Add(listHead);
             var usable = MusicController.Usable(snap);
-            // Sessions from the same app share one key from AppNames.KeyOf, so an app with several
+            // Sessions from the same app share one key from AppNames.Key, so an app with several
             // sessions yields a single row.
-            var groups = usable.GroupBy(s => AppNames.KeyOf(s.AppId)).ToList();
+            var groups = usable.GroupBy(s => AppNames.Key(s.AppId)).ToList();
             bool usedMatch = false;
             foreach (var group in groups)
             {

@@ -15,4 +15,10 @@ namespace SoundDeck
 
         public static bool ShowNotice(DateTime now, bool hidden) => !hidden && now < PaidFrom;
     }
+
+    public enum LicenseState
+    {
+        Free,
+        Locked
+    }
 }

@@ -384,4 +384,14 @@ namespace SoundDeck
             players.Clear(); Playing.Clear(); Paused.Clear(); Pending.Clear(); Opened.Clear();
         }
     }
+
+    // What one press of a pad did: Fresh started it, Interrupted restarted it from the beginning.
+    public enum TriggerResult
+    {
+        Fresh,
+        Interrupted,
+        Stopped,
+        Missing,
+        Failed
+    }
 }

@@ -53,10 +53,10 @@ namespace SoundDeck {
         /// from any one key is accepted.
         /// </summary>
         static readonly string[][] KeyHex = {
-            new[] { "KEY1_X_HEX_PLACEHOLDER",
-                    "KEY1_Y_HEX_PLACEHOLDER" },
-            new[] { "KEY2_X_HEX_PLACEHOLDER",
-                    "KEY2_Y_HEX_PLACEHOLDER" },
+            new[] { "d4a50f54648ed8d51ba018e9d2b48e6ec6e54678a796fbafe353c54ebe957328",
+                    "6b76fbebdc324988b50f10b6bb77675ef55e7ae086c981460df9f41fbb8f1fb2" },
+            new[] { "67a77cfaa237cb37c4bdc73ce568aaf49ffc2d86e4d435688cf52afcd085ee95",
+                    "914b6f16f8806dd8446ff313ea0f6929bc8f505b5b96b25146175f00051ac39f" },
         };
 
         /// <summary>
@@ -294,9 +294,9 @@ namespace SoundDeck {
             // Maps each name to {size, hash}; during the first pass a null value only reserves the
             // name.
             var got = new System.Collections.Generic.Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-            // The trailing backslash keeps the containment test from matching a sibling folder
+            // The trailing separator keeps the containment test from matching a sibling folder
             // such as "files2".
-            var canDir = System.IO.Path.GetFullPath(filesDir).TrimEnd('\\') + "\\";
+            var canDir = System.IO.Path.GetFullPath(filesDir).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             // leaveOpen is true, so the caller still owns zipStream; the UTF-8 encoding applies to
             // entry names that carry no UTF-8 flag.
             var zip = new System.IO.Compression.ZipArchive(zipStream, System.IO.Compression.ZipArchiveMode.Read, true, new System.Text.UTF8Encoding(false));

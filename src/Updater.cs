@@ -1,7 +1,8 @@
 /*
  * Plain data types for updating: two manifest classes mapped by DataContract member names, a check
  * result the UI formats, an exception type for refusals, and a mutable record of an applied
- * update's paths and progress flags that rollback reads.
+ * update's paths and progress flags that rollback reads. IUpdateWeb is where a check downloads
+ * from.
  */
 using System;
 using System.Collections.Generic;
@@ -87,5 +88,13 @@ namespace SoundDeck
         public bool NewWritten;    // the new version has been written
         public bool ExeMoved;      // the exe was moved to one side
         public bool ExeSwapped;    // the new exe is the running copy
+    }
+
+    // Where CheckAndStage gets the notice, its signature and the zip. Get returns null when the
+    // address has nothing, and both throw UpdateRefused when more than max bytes would come.
+    public interface IUpdateWeb
+    {
+        byte[] Get(string url, int max);
+        void Download(string url, string file, long max);
     }
 }
