@@ -2,7 +2,7 @@
  * Self-check scenarios drive the soundboard through its normal entry points (Trigger, TogglePause,
  * command names passed to Dispatch, and volume controls). Each outcome goes to the check callback
  * as a pass flag with a Korean label. Each scenario writes test WAV files under AppInfo.Root, adds
- * temporary clips to settings and rebuilds the pads. It then polls engine state with Wait or fixed
+ * temporary clips to settings and rebuilds the pads. It then polls engine state with WaitUntil or fixed
  * delays, so the results depend on real playback timing. Every scenario ends by stopping playback,
  * releasing its clips' players, clearing settings.Clips and rebuilding the pads.
  */
@@ -34,9 +34,9 @@ public partial class DeckWindow : Window
         RebuildPads();
 
         Trigger(effect);
-        // Wait polls until the clip is opened. The checks after it run even if that never happens,
+        // WaitUntil polls until the clip is opened. The checks after it run even if that never happens,
         // so a timeout shows up as a failed check.
-        await Wait(() => engine.Opened.Contains(effect.Id), 30);
+        await WaitUntil(() => engine.Opened.Contains(effect.Id), 30);
         check(engine.Opened.Contains(effect.Id) && engine.IsPlaying(effect), "무음 WAV 를 열고 효과음 재생(볼륨 0)");
         check(engine.PlayerOf(effect.Id).Volume == 0, "시험 중 실제 볼륨은 0");
 
@@ -91,7 +91,7 @@ public partial class DeckWindow : Window
         Trigger(clip);
         // Waiting until 0.35 makes the pause land mid-clip, so drift or later movement is
         // measurable.
-        await Wait(() => engine.Opened.Contains(clip.Id) && Pos(clip) >= 0.35, 40);
+        await WaitUntil(() => engine.Opened.Contains(clip.Id) && Pos(clip) >= 0.35, 40);
         TogglePause(clip);
         await Task.Delay(100);
         double pausedAt = Pos(clip);
@@ -111,7 +111,7 @@ public partial class DeckWindow : Window
         check(engine.IsPlaying(clip) && Pos(clip) < 0.15, "일시정지 중 재생을 누르면 처음부터");
 
         Trigger(looped);
-        await Wait(() => engine.Opened.Contains(looped.Id), 30);
+        await WaitUntil(() => engine.Opened.Contains(looped.Id), 30);
         await Task.Delay(300);
         Dispatch("sounds.pauseAll");
         check(engine.IsPaused(clip) && engine.IsPaused(looped) && engine.Playing.Count == 0, "모두 일시정지(반복 포함)");
@@ -137,7 +137,7 @@ public partial class DeckWindow : Window
         engine.Release(clip);
         Trigger(clip);
         engine.Pause(clip);
-        await Wait(() => engine.Opened.Contains(clip.Id), 30);
+        await WaitUntil(() => engine.Opened.Contains(clip.Id), 30);
         check(engine.IsPaused(clip) && !engine.Pending.Contains(clip.Id), "열리는 중에 멈추면 늦게 나오지 않음");
 
         StopAll();
@@ -161,9 +161,9 @@ public partial class DeckWindow : Window
         RebuildPads();
 
         Trigger(first);
-        await Wait(() => engine.Opened.Contains(first.Id), 40);
+        await WaitUntil(() => engine.Opened.Contains(first.Id), 40);
         Trigger(second);
-        await Wait(() => engine.Opened.Contains(second.Id), 40);
+        await WaitUntil(() => engine.Opened.Contains(second.Id), 40);
         check(!engine.IsPlaying(first) && engine.IsPlaying(second),
               "‘다른 소리가 나오면 멈추기’ 소리는 다른 소리가 나오면 멈춤");
 
@@ -179,7 +179,7 @@ public partial class DeckWindow : Window
         ShowDeck();
         StopAll();
 
-        VolumeControl master = new("시험 전체", settings.Master, SetMasterVolume, false);
+        VolumeControl master = new("시험 전체", settings.Master, OnMasterChanged, false);
         VolumeControl single = new("시험 하나", first.Volume, v =>
         {
             first.Volume = v;
@@ -223,15 +223,15 @@ public partial class DeckWindow : Window
 
     private async void ReloadMusic()
     {
-        // BuildPicker starts only after RefreshMusic completes, so the picker is built from the
+        // OpenMusicPicker starts only after RefreshMusic completes, so the picker is built from the
         // refreshed list.
         await RefreshMusic();
-        await BuildPicker();
+        await OpenMusicPicker();
     }
 
     private async void RefreshMusicAndPicker()
     {
         await RefreshMusic();
-        await BuildPicker();
+        await OpenMusicPicker();
     }
 }

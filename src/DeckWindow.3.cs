@@ -63,7 +63,7 @@ namespace SoundDeck {
  }
 
  // ---------- 화면을 그리는 것은 여기 한 곳뿐 (CONCEPT §4) ----------
- internal void RefreshAll(bool rebuildShortcuts = true) {
+ internal void RefreshAll(bool force = true) {
  // Each section below only updates controls it already has, so a caller can run this after any
  // settings change.
  if (rootGrid == null) return; // 첫 부팅 중(세션·번들 준비 전) 호출은 건너뜀
@@ -83,7 +83,7 @@ namespace SoundDeck {
  UpdateSoundButtons();
  RenderMusicKeys();
  lockView.Visibility = Locked ? Visibility.Visible : Visibility.Collapsed;
- if (shortcutsView.Visibility == Visibility.Visible && !recording && rebuildShortcuts)
+ if (shortcutsView.Visibility == Visibility.Visible && !recording && force)
  BuildShortcutsPage(null); // 단축키 화면 재구성이 녹화를 부수지 않도록 guard (PLATFORM §21)
  }
 
@@ -189,7 +189,7 @@ namespace SoundDeck {
  tl.Margin = new Thickness(2, 0, 0, 4); targetBox.Children.Add(tl);
  targetBtn = new Button { MinWidth = 150, HorizontalContentAlignment = HorizontalAlignment.Stretch,
  Padding = new Thickness(12, 0, 10, 0) };
- targetBtn.Click += (s, e) => ShowMusicPicker();
+ targetBtn.Click += (s, e) => OpenMusicPicker();
  targetBox.Children.Add(targetBtn);
  Grid.SetColumn(targetBox, 4); musicGrid.Children.Add(targetBox);
  // Runs last because it writes into targetBtn, which is created just above.

@@ -404,7 +404,7 @@ namespace SoundDeck
         /// Rebuilds the whole page. The problemHosts and recorders maps are cleared because every
         /// row is recreated.
         /// </summary>
-        internal void BuildShortcutsPage(string focusAction)
+        internal void BuildShortcutsPage(string focusAction = null)
         {
             // The offset is read from the old scroller before a new one replaces it, and it is
             // restored at the end of the build.

@@ -389,12 +389,12 @@ namespace SoundDeck
         static MemoryWeb Serve(byte[] zip, string version, ECDsa key, string sha = null, long size = -1, string created = T1, string files = null)
         {
             var s = new MemoryWeb();
-            var url = "https://deckhome.example/tools/SoundDeck-" + version + ".zip";
+            var url = Updater.Base + "SoundDeck-" + version + ".zip";
             var mf = ManifestJson("SoundDeck", version, url, sha ?? Sha(zip), size >= 0 ? size : zip.Length, created, files ?? FilesJson(zip));
-            s.Files["https://deckhome.example/tools/sounddeck-update.json"] = mf;
+            s.Files[Updater.ManifestUrl] = mf;
             // The signature covers the manifest bytes exactly as stored under the manifest
             // address, and the base64 text is followed by a newline.
-            s.Files["https://deckhome.example/tools/sounddeck-update.json.sig"] = B(Convert.ToBase64String(key.SignData(mf, HashAlgorithmName.SHA256)) + "\n");
+            s.Files[Updater.SigUrl] = B(Convert.ToBase64String(key.SignData(mf, HashAlgorithmName.SHA256)) + "\n");
             s.Files[url] = zip;
             return s;
         }

@@ -24,7 +24,7 @@ namespace SoundDeck
 {
     public partial class DeckWindow : Window
     {
-        // Ask for a newer version once, a moment after the window is up.
+        // Ask for a newer version a moment after the window is up, then on MaybeUpdate's schedule.
         void StartUpdateChecks()
         {
             // Skipped in snap and testing modes. The null check keeps a second call from creating
@@ -32,9 +32,9 @@ namespace SoundDeck
             if (testing || snap || updateTimer != null) return;
 
             updateTimer = new DispatcherTimer { Interval = Updater.FirstCheck };
-            // Stopping inside the tick makes the timer one-shot: the check runs once after
-            // Updater.FirstCheck and never repeats.
-            updateTimer.Tick += delegate { updateTimer.Stop(); RunUpdateCheck(); };
+            // The tick stops the timer while a check runs; MaybeUpdate re-arms it with
+            // Updater.Every, or Updater.RetryAfterFail after a failed or refused check.
+            updateTimer.Tick += delegate { updateTimer.Stop(); MaybeUpdate(); };
             updateTimer.Start();
         }
 
@@ -43,18 +43,6 @@ namespace SoundDeck
             // The field is not cleared, so a later StartUpdateChecks still sees the timer and will
             // not reschedule.
             if (updateTimer != null) updateTimer.Stop();
-        }
-
-        async void RunUpdateCheck()
-        {
-            try
-            {
-                // Runs on a worker thread so network and install work does not freeze the window.
-                // The returned value is discarded and any exception is swallowed, so a failed
-                // check leaves nothing in the UI.
-                await Task.Run(delegate { return Updater.CheckAndInstall(AppInfo.Root, AppVersion.Current); });
-            }
-            catch { }
         }
 
         internal static string UpdateReadyText(string version)
@@ -146,7 +134,7 @@ namespace SoundDeck
             else StopTimers();
         }
 
-        void OnSelfTest(object sender, RoutedEventArgs e) { RunSelfTest(); }
+        void OnSelfTest(object sender, RoutedEventArgs e) { RunSelfTests(); }
 
         void OnLoadedFinal(object sender, RoutedEventArgs e)
         {
@@ -212,7 +200,7 @@ namespace SoundDeck
             await RefreshMusic();
         }
 
-        async Task RefreshMusic()
+        internal async Task RefreshMusic()
         {
             // Guards against overlap between timer ticks and refreshes started by RunMusic. A call
             // made while a read is running returns at once without rendering.

@@ -38,9 +38,9 @@ namespace SoundDeck
                 // The groups run strictly in sequence, so an exception in any group skips every
                 // group after it and is recorded as a single failure by the catch below.
                 RunModelTests(check); RunMigrationTests(check, lines); RunRuleTests(check); RunUpdateTests(check, lines); await RunMusicTests(check); RunHotkeyTests(check, lines); RunUiTests(check);
-                await RunAudioTests(check);
-                await RunPauseTests(check);
-                await RunControlsTests(check);
+                await TestPlayback(check);
+                await TestPause(check);
+                await TestOverlapAndVolume(check);
                 RunTrayTests(check);
             }
             catch (Exception ex) { lines.Add("FAIL " + ex); fails++; }

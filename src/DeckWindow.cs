@@ -204,7 +204,7 @@ namespace SoundDeck
                 else StopTimers();
             };
 
-            if (testing) Loaded += delegate { RunSelfTest(); };
+            if (testing) Loaded += delegate { RunSelfTests(); };
             // A startup warning outranks plain start info, so only one of the two messages
             // appears.
             if (!testing && !snap) Loaded += delegate
@@ -365,8 +365,8 @@ namespace SoundDeck
             TriggerResult r = engine.Trigger(c);
             switch (r)
             {
-                case TriggerResult.Started: SetStatus("‘" + c.Name + "’ " + (c.Loop ? "반복 재생" : "재생")); break;
-                case TriggerResult.Restarted: SetStatus("‘" + c.Name + "’ 처음부터 다시 재생"); break;
+                case TriggerResult.Fresh: SetStatus("‘" + c.Name + "’ " + (c.Loop ? "반복 재생" : "재생")); break;
+                case TriggerResult.Interrupted: SetStatus("‘" + c.Name + "’ 처음부터 다시 재생"); break;
                 case TriggerResult.Stopped: SetStatus("‘" + c.Name + "’ 정지"); break;
                 case TriggerResult.Missing: SetStatus("‘" + c.Name + "’ 파일을 찾을 수 없어요. 편집에서 다른 파일을 골라 주세요.", "warn"); UpdatePad(c); break;
                 case TriggerResult.Failed: SetStatus("‘" + c.Name + "’ 재생하지 못했어요.", "warn"); break;
@@ -398,51 +398,12 @@ namespace SoundDeck
         }
 
         // ---------- 음악 ----------
-        internal async void ControlMusic(MusicCommand cmd)
+        internal void ControlMusic(MusicCommand cmd)
         {
             // The lock check comes first so that a locked app neither sends media keys nor queries
-            // the player.
+            // the player; RunMusic does the rest.
             if (Locked) { SetStatus("무료 체험이 끝났어요. 음악 조종을 하려면 구매해 주세요.", "warn"); return; }
-            // Media-key targets bypass the busy guard because sending a key does not wait for a
-            // reply.
-            if (AppMusicTarget.Parse(settings.MusicTarget).Kind == AppMusicTarget.Media) { SendMediaCommand(cmd); return; }
-
-            // A command sent while an earlier one is still pending is rejected, not queued, so
-            // replies cannot cross.
-            if (musicBusy)
-            {
-                SetStatus("앱이 응답하지 않아요. 잠시 후 다시 시도해 주세요.", "warn");
-                return;
-            }
-            musicBusy = true;
-            try
-            {
-                PlaybackControlResult r = await music.ControlAsync(cmd);
-                lastSnap = r.Snapshot;
-                SetStatus(r.Message, r.Ok ? null : "warn");
-            }
-            finally { musicBusy = false; UpdateMusicUi(lastSnap); }
-        }
-
-        internal async Task RefreshMusic()
-        {
-            if (snap) return;
-            // A refresh that starts while another is running returns at once; callers such as
-            // Loaded and SetMusicTarget do not await it.
-            if (polling) return;
-            polling = true;
-            try
-            {
-                MediaSnapshot s = await music.RefreshAsync(CheckRunning(settings.MusicTarget));
-                lastSnap = s;
-                // The note is cleared whenever the snapshot no longer needs a grant, so it never
-                // outlives its cause.
-                musicNote = s.NeedsGrant ? "이 앱은 지금 나오는 노래 정보를 보여 주지 않았어요." : null;
-                UpdateMusicUi(s);
-                UpdateProgress();
-                EnsureProgressTimer();
-            }
-            finally { polling = false; }
+            RunMusic(cmd);
         }
 
         internal void SetMusicTarget(string target, string name)

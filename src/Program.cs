@@ -224,8 +224,8 @@ namespace SoundDeck
             // 뒤늦게 온 켜기 신호를 받는다 — 다시 창을 띄우지 않는다.
             var revealTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
             // WaitOne(0) only polls, and the auto-reset event clears when it succeeds, so each
-            // signal from another launch causes one Reveal.
-            revealTimer.Tick += delegate { if (reveal.WaitOne(0)) deck.Reveal(); };
+            // signal from another launch causes one ShowDeck.
+            revealTimer.Tick += delegate { if (reveal.WaitOne(0)) deck.ShowDeck(); };
             revealTimer.Start();
             // Run blocks until the app shuts down and returns its exit code, which Main passes on.
             int code = app.Run(deck);

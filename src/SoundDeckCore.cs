@@ -359,7 +359,7 @@ namespace SoundDeck
             m2.BuildShortcutsPage(null); m2.recorders["sounds.pauseAll"].Start();
             made.Add(Save(m2, 1000, 740, 1, dir, "후-충돌오류.png"));
 
-            DeckWindow m3 = make(); m3.BuildPicker();
+            DeckWindow m3 = make(); m3.OpenMusicPicker();
             made.Add(Save(m3, 1000, 740, 1, dir, "후-음악앱고르기.png"));
 
             // The target app differs from the only fake session's process name, which Spotify.exe
@@ -380,7 +380,7 @@ namespace SoundDeck
             made.Add(Save(m5, 1000, 740, 1, dir, "후-단축키꺼짐.png"));
 
             DeckWindow rm = make();
-            { Clip doomed = rm.settings.Clips[5]; rm.settings.Clips.Remove(doomed); rm.RebuildPads(); rm.ShowToast("‘마무리 음악’ 소리를 목록에서 뺐어요.", actionText: "되돌리기"); }
+            { Clip doomed = rm.settings.Clips[5]; rm.settings.Clips.Remove(doomed); rm.RebuildPads(); rm.ShowToast("‘마무리 음악’ 소리를 목록에서 뺐어요.", "되돌리기", null); }
             made.Add(Save(rm, 1000, 740, 1, dir, "후-빼기되돌리기.png"));
 
             // RefreshAll has to run after forceLock for the locked look to be drawn.
