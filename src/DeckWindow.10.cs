@@ -2,8 +2,8 @@
  * Self-check scenarios drive the soundboard through its normal entry points (Trigger, TogglePause,
  * command names passed to Dispatch, and volume controls). Each outcome goes to the check callback
  * as a pass flag with a Korean label. Each scenario writes test WAV files under AppInfo.Root, adds
- * temporary clips to settings and rebuilds the pads. It then polls engine state with WaitUntil or fixed
- * delays, so the results depend on real playback timing. Every scenario ends by stopping playback,
+ * temporary clips to settings and rebuilds the pads. It then polls engine state with WaitUntil or
+ * fixed delays, so the results depend on real playback timing. Every scenario ends by stopping playback,
  * releasing its clips' players, clearing settings.Clips and rebuilding the pads.
  */
 using System;
@@ -34,8 +34,8 @@ public partial class DeckWindow : Window
         RebuildPads();
 
         Trigger(effect);
-        // WaitUntil polls until the clip is opened. The checks after it run even if that never happens,
-        // so a timeout shows up as a failed check.
+        // WaitUntil polls until the clip is opened. The checks after it run even if that never
+        // happens, so a timeout shows up as a failed check.
         await WaitUntil(() => engine.Opened.Contains(effect.Id), 30);
         check(engine.Opened.Contains(effect.Id) && engine.IsPlaying(effect), "무음 WAV 를 열고 효과음 재생(볼륨 0)");
         check(engine.PlayerOf(effect.Id).Volume == 0, "시험 중 실제 볼륨은 0");
