@@ -48,11 +48,12 @@ namespace SoundDeck
             // final; for example, 40 PASS lines and 2 failures produce "통과 40 / 실패 2".
             lines.Insert(0, $"SoundDeck 2.1.0 자체 시험 {DateTime.Now:yyyy-MM-dd HH:mm:ss} — 통과 {lines.Count(l => l.StartsWith("PASS"))} / 실패 {fails}");
             File.WriteAllLines(outFile, lines);
+            // The exit code is 0 only when nothing failed, including an exception caught above;
+            // any failure gives 1. It is set before the window closes, because closing the last
+            // window starts a shutdown with code 0 that a later Shutdown call cannot change.
+            Application.Current.Shutdown(fails == 0 ? 0 : 1);
             quitting = true;
             Close();
-            // The exit code is 0 only when nothing failed, including an exception caught above;
-            // any failure gives 1.
-            Application.Current.Shutdown(fails == 0 ? 0 : 1);
         }
 
         async Task RunMusicTests(Action<bool, string> check)
