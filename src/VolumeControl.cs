@@ -75,7 +75,7 @@ namespace SoundDeck
         {
             double p;
             if (!double.TryParse((box.Text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out p)
-                || double.IsNaN(p) || double.IsInfinity(p) || p < 0 || p > 100)
+                || double.IsNaN(p) || p < 0 || p > 100)
             {
                 Show();
                 return false;
