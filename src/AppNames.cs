@@ -173,12 +173,14 @@ namespace SoundDeck
         /// <summary>
         /// Returns the first matching process's FileDescription, or its ProductName when the
         /// description is blank. Processes whose main module can't be read are skipped by the empty
-        /// catch. Every process is disposed in finally. Returns null when nothing matches.
+        /// catch. Every process is disposed, in finally or before the return. Returns null when
+        /// nothing matches.
         /// </summary>
         private static string ProcessDescription(string exe)
         {
             string processName = System.IO.Path.GetFileNameWithoutExtension(exe);
-            foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(processName))
+            System.Diagnostics.Process[] all = System.Diagnostics.Process.GetProcessesByName(processName);
+            foreach (System.Diagnostics.Process p in all)
             {
                 try
                 {
@@ -186,6 +188,8 @@ namespace SoundDeck
                     string desc = !string.IsNullOrWhiteSpace(info.FileDescription) ? info.FileDescription : info.ProductName;
                     if (!string.IsNullOrWhiteSpace(desc))
                     {
+                        // The processes not yet reached are disposed here, since returning skips them.
+                        foreach (System.Diagnostics.Process rest in all) rest.Dispose();
                         return desc.Trim();
                     }
                 }

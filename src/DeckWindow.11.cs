@@ -141,7 +141,7 @@ namespace SoundDeck
             try
             {
                 var root = AppInfo.Root;
-                var ver = "2.1.0";
+                var ver = AppInfo.Version;
                 // The check runs on a worker thread. Any exception leaves result null, which
                 // counts as a failure below.
                 result = await Task.Run(() => Updater.SafeCheck(root, ver));

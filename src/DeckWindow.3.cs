@@ -119,13 +119,13 @@ namespace SoundDeck {
  if (!SheetOpen) return;
  if (recording) SuspendKeys(false, true); // 시트 안에서 단축키 녹화 중 창을 닫아도 이중 수신 방지
  sheetLayer.Visibility = Visibility.Collapsed; sheetHost.Child = null;
- // The callback field is cleared before the call. If the callback opens a new sheet, that sheet's
- // own close callback is kept.
- var cb = sheetClosed; sheetClosed = null; if (cb != null) cb();
  var back = focusBeforeSheet; focusBeforeSheet = null;
  // Focus goes back only if the saved element is still a visible UIElement. Otherwise focus stays
  // where closing left it.
  if (back is UIElement el && el.IsVisible) Keyboard.Focus(back); // 호출한 컨텍스트 메뉴로 되돌림
+ // The callback runs last, so a sheet it opens saves the restored focus and keeps its own. The
+ // callback field is cleared before the call, so that sheet's own close callback is kept.
+ var cb = sheetClosed; sheetClosed = null; if (cb != null) cb();
  }
 
  // ---------- 음악 띠 ----------

@@ -61,7 +61,7 @@ namespace SoundDeck
             }
 
             var root = AppInfo.Root;
-            var version = "2.1.0";
+            var version = AppInfo.Version;
             // Root and version are copied to locals before the task starts, so the delegate
             // captures fixed values. ConfirmStarted is not awaited, and its outcome is never
             // observed.

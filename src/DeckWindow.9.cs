@@ -148,6 +148,7 @@ namespace SoundDeck
             var playing = new FakeSession("Spotify.exe", "Playing") { Title = "시험 곡", Artist = "시험 가수" };
             media2.Sessions.Add(playing);
             var savedMusic = music;
+            var savedTarget = settings.MusicTarget; var savedTargetName = settings.MusicTargetName;
             // RefreshMusic reads the window's music field, so it is pointed at the fake here and
             // put back at the end.
             music = media2.Controller();
@@ -161,9 +162,9 @@ namespace SoundDeck
             await RefreshMusic();
             // In media-key mode the toggle stays enabled even though no session is targeted.
             check(appName.Text == "미디어 키로 보내기" && toggleBtn.IsEnabled, "음악 칸: 미디어 키로 보내기");
-            // The settings are reset directly because SetMusicTarget calls above changed the
-            // target away from "auto".
-            settings.MusicTarget = "auto"; settings.MusicTargetName = "";  // 되돌린다
+            // The settings are put back directly because the SetMusicTarget calls above changed
+            // the user's target and name.
+            settings.MusicTarget = savedTarget; settings.MusicTargetName = savedTargetName;  // 되돌린다
             music = savedMusic;
         }
 

@@ -207,7 +207,7 @@ namespace SoundDeck
                     }
                     catch (Exception ex)
                     {
-                        File.WriteAllText(file, "ERR " + ex);
+                        try { File.WriteAllText(file, "ERR " + ex); } catch { }
                     }
                     app.Shutdown();
                 };

@@ -128,7 +128,6 @@ namespace SoundDeck
             MediaPlayer p;
             if (players.TryGetValue(c.Id, out p)) return p;
             p = new MediaPlayer();
-            players[c.Id] = p;
 
             p.MediaOpened += (send, e) =>
             {
@@ -180,8 +179,10 @@ namespace SoundDeck
             p.Volume = c.Volume * master();
             // UriKind.Absolute requires pathOf to return a full path. A relative one makes the Uri
             // constructor throw, and when called from Trigger that lands in its catch and returns
-            // Failed.
+            // Failed. The player is registered only once Open has returned, so a failed open
+            // leaves nothing behind and the next Trigger builds a new one.
             p.Open(new Uri(pathOf(c), UriKind.Absolute));
+            players[c.Id] = p;
             return p;
         }
 

@@ -664,7 +664,7 @@ namespace SoundDeck {
             // one run; for example for=1.5 ok=1 with current 1.5 lets the update proceed.
             if (System.IO.File.Exists(oldExe)) {
                 string markFor; int markRuns = MarkerRuns(root, out markFor);
-                if (markRuns >= 0 && (markFor != current || markRuns < 1)) { problem = "지난 바꾸기를 아직 확인하지 않아 이번엔 바꾸지 않았어요"; Log(root, problem, true); return null; }
+                if (markRuns >= 0 && (!IsVersion(markFor) || CompareVersions(markFor, current) != 0 || markRuns < 1)) { problem = "지난 바꾸기를 아직 확인하지 않아 이번엔 바꾸지 않았어요"; Log(root, problem, true); return null; }
                 try { System.IO.File.Delete(oldExe); TryDelete(MarkerPath(root)); }
                 catch (Exception ex) { problem = "SoundDeck.exe.old 를 지우지 못해 이번엔 바꾸지 않았어요: " + ex.Message; Log(root, problem, true); return null; }
             }
@@ -890,7 +890,7 @@ namespace SoundDeck {
             try {
                 // A marker for another version is removed when no .old exists, and otherwise left
                 // for Apply's check.
-                if (version != current || !IsVersion(version)) { if (!System.IO.File.Exists(old)) TryDelete(MarkerPath(root)); return; }
+                if (!IsVersion(version) || CompareVersions(version, current) != 0) { if (!System.IO.File.Exists(old)) TryDelete(MarkerPath(root)); return; }
                 runs++;
                 if (runs < 2) { WriteMarker(root, current, runs); return; }
             } catch { return; }

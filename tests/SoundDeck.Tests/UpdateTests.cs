@@ -230,6 +230,20 @@ namespace SoundDeck.Tests
         }
 
         [Fact]
+        public void AStartOfTheAppliedVersionCountsWhenTheNoticeGaveFewerParts()
+        {
+            string root = Root("confirm");
+            File.WriteAllText(Path.Combine(root, "SoundDeck.exe"), "OLD EXE");
+            Updater.CheckAndStage(root, "2.0.0", keys, Serve(Zip(Program("NEW 안내")), Program("NEW 안내"), "2.1"));
+            Assert.NotNull(Updater.Apply(root, "2.0.0", Path.Combine(root, "SoundDeck.exe"), keys, out _, out _));
+
+            // The notice said 2.1; the new exe runs as 2.1.0.
+            Updater.ConfirmStarted(root, "2.1.0");
+
+            Assert.Equal(1, Updater.MarkerRuns(root, out _));
+        }
+
+        [Fact]
         public void ApplyRefusesAStagedFileChangedAfterStaging()
         {
             string root = Installed("tampered");
