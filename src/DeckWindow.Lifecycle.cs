@@ -402,7 +402,7 @@ namespace SoundDeck
             public KeyCombo Combo;
         }
 
-        // A stand-in for a library server, so every network path runs without the network.
+        // A stand-in for the update server, so every network path runs without the network.
         sealed class MemoryWeb : IUpdateWeb
         {
             /// <summary>

@@ -62,7 +62,7 @@ namespace SoundDeck {
  Grid.SetColumn(st, 2); foot.Children.Add(st);
  }
 
- // ---------- 화면을 그리는 것은 여기 한 곳뿐 (CONCEPT §4) ----------
+ // ---------- 화면을 그리는 것은 여기 한 곳뿐 ----------
  internal void RefreshAll(bool force = true) {
  // Each section below only updates controls it already has, so a caller can run this after any
  // settings change.
@@ -84,7 +84,7 @@ namespace SoundDeck {
  RenderMusicKeys();
  lockView.Visibility = Locked ? Visibility.Visible : Visibility.Collapsed;
  if (shortcutsView.Visibility == Visibility.Visible && !recording && force)
- BuildShortcutsPage(null); // 단축키 화면 재구성이 녹화를 부수지 않도록 guard (PLATFORM §21)
+ BuildShortcutsPage(null); // 단축키 화면 재구성이 녹화를 부수지 않도록 guard
  }
 
  // ---------- 일시 안내 ----------
@@ -225,7 +225,7 @@ namespace SoundDeck {
  targetBtn.MinWidth = narrow ? 132 : 150;
  }
 
- // 음악 재생/정지 단축키 칩 (PLATFORM §36). 등록 실패면 어겨진 모양(PLATFORM §27)+ 한 줄
+ // 음악 재생/정지 단축키 칩. 등록 실패면 어겨진 모양 + 한 줄
  void RenderMusicKeys() {
  if (musicKeys == null) return;
  var c = settings.Get("music.toggle");
@@ -246,7 +246,7 @@ namespace SoundDeck {
  noteRow.Visibility = string.IsNullOrEmpty(msg) ? Visibility.Collapsed : Visibility.Visible;
  noteText.Text = msg ?? "";
  // With a null message the tooltip is removed too.
- noteText.ToolTip = msg; // 잘리는 문구는 hover 로 온전히 읽힌다 (THEME §5)
+ noteText.ToolTip = msg; // 잘리는 문구는 hover 로 온전히 읽힌다
  }
  /// <summary>
  /// Only changes how the button looks; the button stays clickable.

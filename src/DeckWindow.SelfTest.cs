@@ -58,7 +58,7 @@ namespace SoundDeck
 
         async Task RunMusicTests(Action<bool, string> check)
         {
-            // ① 앱 이름 — 같은 프로그램(설치판·스토어판)은 같게, 브라우저는 구분해서(2.1.4).
+            // ① 앱 이름 — 같은 프로그램(설치판·스토어판)은 같게, 브라우저는 구분해서.
             check(AppNames.Friendly("Spotify.exe") == "Spotify"
                   && AppNames.Key("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify") == "spotify"
                   && AppNames.Key("Spotify.exe") == "spotify",
@@ -69,14 +69,14 @@ namespace SoundDeck
             check(AppNames.Friendly("com.github.th-ch.youtube-music") == "유튜브 뮤직" && AppNames.Key("MelOn.exe") == "melon"
                   && AppNames.Friendly("Bugs.exe") == "벅스" && AppNames.Friendly("geniePlayer.exe") == "지니" && AppNames.Friendly("FLO.exe") == "FLO",
                   "음악 앱 이름(유튜브 뮤직 앱·멜론·벅스·지니·FLO)");
-            // 2.2.5 — 브라우저가 고정 창 하나로 띄운 웹 앱(PWA)은 브라우저 앱이 아니라 그 웹 앱이다.
+            // 브라우저가 고정 창 하나로 띄운 웹 앱(PWA)은 브라우저 앱이 아니라 그 웹 앱이다.
             var savedShell = AppNames.ShellName;                  // 시험 끝나면 되돌린다(자동 시험이 읽는 이름표가 바뀌지 않게)
             // The hook returns a shell name only for ids containing "_crx_" and null for every
             // other id, so only the web-app id below gets a name from it.
             AppNames.ShellName = id => id.Contains("_crx_") ? "YouTube Music" : null;
             check(AppNames.Friendly("Chrome._crx_testapp01") == "유튜브 뮤직", "설치한 웹 앱(PWA)은 Windows 앱 이름으로");
             AppNames.ShellName = savedShell;
-            // ② 조종 — 자동: 지금 재생 중인 앱을 멈추고, 다시 누르면 되살린다(2.1.4).
+            // ② 조종 — 자동: 지금 재생 중인 앱을 멈추고, 다시 누르면 되살린다.
             var media = new FakeMedia();
             var spotify = new FakeSession("Spotify.exe", "Paused");
             var browser = new FakeSession("whale.exe", "Playing");
@@ -112,7 +112,7 @@ namespace SoundDeck
             var single = new FakeMedia(); single.Sessions.Add(self);
             var guard = await single.Controller().ExecuteAsync("auto", "", MusicCommand.Toggle);  // SoundDeck 자기 소리는 건드리지 않음
             check(!guard.Ok && self.Calls.Count == 0, "SoundDeck 자기 소리는 음악 단축키로 건드리지 않음");
-            // ② 미디어 키로 보내기(media-key): 앱에 직접 보내지 않고 재생 키를 보낸다 — 가짜 보내기로 시험(2.2.5)
+            // ② 미디어 키로 보내기(media-key): 앱에 직접 보내지 않고 재생 키를 보낸다 — 가짜 보내기로 시험
             var sent = await mc.ExecuteAsync("media-key", "", MusicCommand.Toggle);   // PC 전체가 듣는 키 — 앱에 직접 보내지 않음
             // MediaKeys records each key sent, and the first one must cast to 0. The spotify count
             // stays at 1, which proves nothing went to the app directly.
@@ -158,7 +158,7 @@ namespace SoundDeck
             SetMusicTarget("app:melon", "멜론");                            // 고른 앱이 꺼져 있으면 꺼져 있어요
             await RefreshMusic();
             check(appName.Text == "멜론" && appState.Text == "꺼져 있어요" && !toggleBtn.IsEnabled, "음악 칸: 고른 앱이 꺼져 있으면 꺼져 있어요");
-            SetMusicTarget("media-key", "");                               // 미디어 키로 보내기 — 보내는 칸(2.2.5)
+            SetMusicTarget("media-key", "");                               // 미디어 키로 보내기 — 보내는 칸
             await RefreshMusic();
             // In media-key mode the toggle stays enabled even though no session is targeted.
             check(appName.Text == "미디어 키로 보내기" && toggleBtn.IsEnabled, "음악 칸: 미디어 키로 보내기");

@@ -1,5 +1,5 @@
 /*
- * Self-test for the updater, run as part of the start-up check table on DeckWindow: every step
+ * Self-test for the updater, run as part of the self-test on DeckWindow: every step
  * calls check with a pass flag and a Korean label. The first steps are pure checks: version
  * compare and parsing, the two built-in keys, signatures made with two fresh P-256 keys, notice
  * validation and bundle-entry mapping. It then stages, applies, rolls back, counts failures and
@@ -33,7 +33,7 @@ namespace SoundDeck
 {
     public partial class DeckWindow : Window
     {
-        // ---------------------------------------- 업데이트 시험(부팅 점검의 업데이트 표)
+        // ---------------------------------------- 업데이트 시험
 
         void RunUpdateTests(Action<bool, string> check, List<string> lines)
         {
@@ -493,7 +493,7 @@ namespace SoundDeck
                     check(Updater.CheckAndStage(brokenRoot, "2.0.0", keyGood, Serve(brokenZip, "2.1.0", good, null, -1, T1, FilesJson(bundleBytes, null))).Kind == "refused" && empty(brokenRoot),
                           "망가진 묶음 거절");
 
-                    // ---------------- 바꾸기(pending 표)
+                    // ---------------- 바꾸기
                     // 켜 보는 판(witness) 준비 — 옛 사본 + 사용 중인 파일 모양
                     Action<string> oldBundle = (string root) =>
                     {

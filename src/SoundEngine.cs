@@ -217,7 +217,7 @@ namespace SoundDeck
                 // A stream that is still being read reports no NaturalDuration yet, so
                 // seeking or guarding on HasTimeSpan at this point throws or drops the
                 // trigger entirely — a .wav took ~2s after import to become playable and
-                // dropped the first hotkey press inside that window (#2). Wait for
+                // dropped the first hotkey press inside that window. Wait for
                 // MediaOpened instead, which fires once the duration is known.
                 if (Opened.Contains(c.Id))
                 {

@@ -72,7 +72,7 @@ namespace SoundDeck
                 g = new GeometryGroup { Children = {
                     new RectangleGeometry(new Rect(0, 0, 3.6, 11), 1, 1),
                     new RectangleGeometry(new Rect(6.4, 0, 3.6, 11), 1, 1) } };
-            else // stop — a plain rounded square; never a circle (DS-12)
+            else // stop — a plain rounded square; never a circle
                 g = new RectangleGeometry(new Rect(0, 0, 10, 10), 1.6, 1.6);
             var p = new System.Windows.Shapes.Path { Data = g, Fill = fill, Width = size, Height = size,
                 Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center,
