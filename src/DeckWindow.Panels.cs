@@ -34,7 +34,7 @@ namespace SoundDeck {
  // own margin.
  foot.Children.Add(new Border { Height = 1, Background = Ui.B("Hair"), VerticalAlignment = VerticalAlignment.Top,
  Margin = new Thickness(0, -10, 0, 0) }); // 하단 행의 말단 선
- Grid.SetColumnSpan(foot.Children[0] as UIElement, 3);
+ Grid.SetColumnSpan(foot.Children[0], 3);
  var vleft = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,
  Margin = new Thickness(0, 0, 12, 0) };
  vleft.Children.Add(Ui.Glyph("\uE767", 15, "Ink"));
@@ -268,23 +268,23 @@ namespace SoundDeck {
  static void RunModelTests(Action<bool,string> check) {
  // Key codes 49 to 57 with modifier 1 are the Alt + 1 to Alt + 9 defaults for the first nine
  // clips. Clip index 9 maps to 48, shown as Alt + 0, and clips 10 and later have no default.
- bool sameActions = true; for (int i=0;i<9;i++) sameActions &= Actions.ClipDefault(i).Same(new KeyCombo(49+i,1));
- check(sameActions && Actions.ClipDefault(9).Same(new KeyCombo(48,1))
+ bool sameActions = true; for (int i=0;i<9;i++) sameActions &= Actions.ClipDefault(i).Same(new KeyCombo(49+i,KeyCombo.Alt));
+ check(sameActions && Actions.ClipDefault(9).Same(new KeyCombo(48,KeyCombo.Alt))
  && Actions.ClipDefault(10).IsNone && Actions.ClipDefault(25).IsNone, "기본 단축키: 소리 1~9번째 Alt+1~9, 10번째 Alt+0, 11번째부터 없음");
- check(Actions.Default("music.toggle").Same(new KeyCombo(32, 1))
+ check(Actions.Default("music.toggle").Same(new KeyCombo(32, KeyCombo.Alt))
  && Actions.All.Where(a => a != "music.toggle").All(a => Actions.Default(a).IsNone),
  "기본 단축키: 음악 재생/정지 Alt+Space, 나머지 동작은 없음");
  // A fresh settings store must have exactly one binding for each action, with only the music
  // toggle bound.
  var fresh = SettingsStore.Fresh();
  check(fresh.Version == 2 && fresh.HotkeysOn && fresh.MusicTarget == "auto"
- && fresh.Get("music.toggle").Same(new KeyCombo(32, 1))
+ && fresh.Get("music.toggle").Same(new KeyCombo(32, KeyCombo.Alt))
  && fresh.Get("sounds.stopAll").IsNone && fresh.Bindings.Count == Actions.All.Length,
  "새 설정: 자동 조종 · Alt+Space · 나머지 없음");
  // 단축키 이름은 사람이 읽는 모양으로 (문자열 직조·D1/N1 잔재 화면 노출 금지)
- check(new KeyCombo(49, 1).Label == "Alt + 1"
+ check(new KeyCombo(49, KeyCombo.Alt).Label == "Alt + 1"
  && new KeyCombo(32, 3).Label == "Ctrl + Alt + Space"
- && new KeyCombo(99, 2).Label == "Ctrl + 숫자패드 3"
+ && new KeyCombo(99, KeyCombo.Ctrl).Label == "Ctrl + 숫자패드 3"
  && new KeyCombo(116, 0).Label == "F5"
  && KeyCombo.None.Label == "없음",
  "단축키 이름이 사람이 읽는 모양(Alt + 1, 예전 Alt + D1 아님)");

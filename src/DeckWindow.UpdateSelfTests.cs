@@ -465,8 +465,7 @@ namespace SoundDeck
                         string root = fresh("위험-" + index++);
                         var entries = bundle("NEW 안내").ToList();
                         entries.Add(item.Value);
-                        byte[] zipBytes = MakeZip(entries);
-                        web = Serve(zipBytes, "2.1.0", good, null, -1, T1, FilesJson(bundleBytes, null));
+                        web = Serve(MakeZip(entries), "2.1.0", good, null, -1, T1, FilesJson(bundleBytes, null));
                         CheckOutcome blocked = Updater.CheckAndStage(root, "2.0.0", keyGood, web);
                         if (blocked.Kind != "refused" || !empty(root)) missed.Add(item.Key + "(" + blocked + ")");
                     }
@@ -713,7 +712,7 @@ namespace SoundDeck
                     // must report at least three, the give-up level.
                     using (var lockedCount = new FileStream(Path.Combine(failDir, "failed.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
                         failCount = Updater.FailCount(failDir);
-                    check(failCount >= 3, "실패 횟수 파일을 못 읽으면 그만둔 것으로 봄");
+                    check(failCount >= Updater.GiveUpAfter, "실패 횟수 파일을 못 읽으면 그만둔 것으로 봄");
                     File.Delete(Path.Combine(failDir, "failed.txt"));
                     // A folder named failed.txt makes writing the count impossible; MarkFailed
                     // must then remove the whole version folder.

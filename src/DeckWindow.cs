@@ -362,8 +362,7 @@ namespace SoundDeck
         {
             // Every engine result maps to one status line; Missing also refreshes the pad so it
             // shows the missing file state.
-            TriggerResult r = engine.Trigger(c);
-            switch (r)
+            switch (engine.Trigger(c))
             {
                 case TriggerResult.Fresh: SetStatus("‘" + c.Name + "’ " + (c.Loop ? "반복 재생" : "재생")); break;
                 case TriggerResult.Interrupted: SetStatus("‘" + c.Name + "’ 처음부터 다시 재생"); break;

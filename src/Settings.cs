@@ -135,14 +135,14 @@ namespace SoundDeck
         {
             // MusicToggle is the only fixed action with a default combo.
             if (action == MusicToggle)
-                return new KeyCombo((int)System.Windows.Forms.Keys.Space, 1);
+                return new KeyCombo((int)System.Windows.Forms.Keys.Space, KeyCombo.Alt);
             return KeyCombo.None;
         }
 
         // 처음 10칸에만 숫자 단축키를 매긴다.
         public static KeyCombo ClipDefault(int index)
         {
-            const int mods = 1;
+            const int mods = KeyCombo.Alt;
             // Index 0 gives D1 and index 8 gives D9, index 9 gives D0, and a negative index or 10
             // and above gives None. All of these use mods 1.
             if (index >= 0 && index < 9) return new KeyCombo((int)System.Windows.Forms.Keys.D1 + index, mods);

@@ -892,7 +892,7 @@ namespace SoundDeck {
                 // for Apply's check.
                 if (!IsVersion(version) || CompareVersions(version, current) != 0) { if (!System.IO.File.Exists(old)) TryDelete(MarkerPath(root)); return; }
                 runs++;
-                if (runs < 2) { WriteMarker(root, current, runs); return; }
+                if (runs < ConfirmRuns) { WriteMarker(root, current, runs); return; }
             } catch { return; }
             // Retries the delete up to 60 times one second apart, since the old exe may still be
             // in use; the marker is removed only once the .old is gone.
