@@ -263,7 +263,7 @@ namespace SoundDeck
             string path,
             IntPtr pbc,
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStruct)] Guid riid,
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] out SoundDeck.IShellItemLite item);
+            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] out SoundDeck.IShellItem item);
 
         public static string Get(string aumid)
         {
@@ -274,12 +274,12 @@ namespace SoundDeck
                 return null;
             }
 
-            SoundDeck.IShellItemLite item = null;
+            SoundDeck.IShellItem item = null;
             try
             {
                 // With PreserveSig false, a failing HRESULT surfaces as an exception, which the
                 // catch turns into null.
-                SHCreateItemFromParsingName("shell:AppsFolder\\" + aumid, IntPtr.Zero, typeof(SoundDeck.IShellItemLite).GUID, out item);
+                SHCreateItemFromParsingName("shell:AppsFolder\\" + aumid, IntPtr.Zero, typeof(SoundDeck.IShellItem).GUID, out item);
                 string display;
                 item.GetDisplayName(0, out display);
                 return display;
@@ -303,7 +303,7 @@ namespace SoundDeck
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
     [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
-    internal interface IShellItemLite
+    internal interface IShellItem
     {
         void BindToHandler(IntPtr pbc, ref Guid bhid, ref Guid riid, out IntPtr ppv);
         void GetParent(out IntPtr ppsi);
