@@ -19,7 +19,7 @@ namespace SoundDeck
     public sealed class WindowsMediaSource
     {
         object manager;
-        Type mt, st, pit, mpt;
+        Type managerType, sessionType, playbackInfoType, mediaPropertiesType;
         /// <summary>
         /// Finds the one generic AsTask overload that takes a single IAsyncOperation&lt;T&gt;.
         /// Single throws if zero or several overloads match.
@@ -58,20 +58,20 @@ namespace SoundDeck
                 // after a failure.
                 if (manager == null)
                 {
-                    mt = WinType("GlobalSystemMediaTransportControlsSessionManager");
-                    st = WinType("GlobalSystemMediaTransportControlsSession");
-                    pit = WinType("GlobalSystemMediaTransportControlsSessionPlaybackInfo");
-                    mpt = WinType("GlobalSystemMediaTransportControlsSessionMediaProperties");
-                    manager = await Await(mt.GetMethod("RequestAsync").Invoke(null, null), mt);
+                    managerType = WinType("GlobalSystemMediaTransportControlsSessionManager");
+                    sessionType = WinType("GlobalSystemMediaTransportControlsSession");
+                    playbackInfoType = WinType("GlobalSystemMediaTransportControlsSessionPlaybackInfo");
+                    mediaPropertiesType = WinType("GlobalSystemMediaTransportControlsSessionMediaProperties");
+                    manager = await Await(managerType.GetMethod("RequestAsync").Invoke(null, null), managerType);
                 }
 
                 // When no session is current this is null, and CurrentAppId keeps its default.
-                var cur = mt.GetMethod("GetCurrentSession").Invoke(manager, null);
-                if (cur != null) snap.CurrentAppId = (string)st.GetProperty("SourceAppUserModelId").GetValue(cur);
+                var cur = managerType.GetMethod("GetCurrentSession").Invoke(manager, null);
+                if (cur != null) snap.CurrentAppId = (string)sessionType.GetProperty("SourceAppUserModelId").GetValue(cur);
 
                 // If enumeration fails partway, the sessions already added stay in the snapshot,
                 // which is still marked Unavailable.
-                foreach (var s in (System.Collections.IEnumerable)mt.GetMethod("GetSessions").Invoke(manager, null))
+                foreach (var s in (System.Collections.IEnumerable)managerType.GetMethod("GetSessions").Invoke(manager, null))
                     snap.Sessions.Add(new Session(this, s));
             }
             catch
@@ -96,14 +96,14 @@ namespace SoundDeck
 
             public string AppId
             {
-                get { try { return (string)o.st.GetProperty("SourceAppUserModelId").GetValue(s); } catch { return ""; } }
+                get { try { return (string)o.sessionType.GetProperty("SourceAppUserModelId").GetValue(s); } catch { return ""; } }
             }
             public string Status
             {
                 get
                 {
                     // The PlaybackStatus enum value is returned as its name via ToString.
-                    try { return o.pit.GetProperty("PlaybackStatus").GetValue(o.st.GetMethod("GetPlaybackInfo").Invoke(s, null)).ToString(); }
+                    try { return o.playbackInfoType.GetProperty("PlaybackStatus").GetValue(o.sessionType.GetMethod("GetPlaybackInfo").Invoke(s, null)).ToString(); }
                     catch { return "Unknown"; }
                 }
             }
@@ -114,7 +114,7 @@ namespace SoundDeck
                     // Any command other than Toggle or Next maps to skip previous.
                     string m = c == MusicCommand.Toggle ? "TryTogglePlayPauseAsync"
                              : c == MusicCommand.Next ? "TrySkipNextAsync" : "TrySkipPreviousAsync";
-                    return (bool)await Await(o.st.GetMethod(m).Invoke(s, null), typeof(bool));
+                    return (bool)await Await(o.sessionType.GetMethod(m).Invoke(s, null), typeof(bool));
                 }
                 catch { return false; }
             }
@@ -123,11 +123,11 @@ namespace SoundDeck
             {
                 try
                 {
-                    var mp = await Await(o.st.GetMethod("TryGetMediaPropertiesAsync").Invoke(s, null), o.mpt);
+                    var mp = await Await(o.sessionType.GetMethod("TryGetMediaPropertiesAsync").Invoke(s, null), o.mediaPropertiesType);
                     // Returns title then artist, with null values replaced by empty strings.
                     return new[] {
-                        (string)o.mpt.GetProperty("Title").GetValue(mp) ?? "",
-                        (string)o.mpt.GetProperty("Artist").GetValue(mp) ?? ""
+                        (string)o.mediaPropertiesType.GetProperty("Title").GetValue(mp) ?? "",
+                        (string)o.mediaPropertiesType.GetProperty("Artist").GetValue(mp) ?? ""
                     };
                 }
                 catch { return new[] { "", "" }; }

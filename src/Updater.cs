@@ -305,8 +305,8 @@ namespace SoundDeck {
                 var keep = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<System.IO.Compression.ZipArchiveEntry, string>>();
                 long total = 0;
                 foreach (var e in zip.Entries) {
-                    string px; var rel = MapEntry(e.FullName, out px);
-                    if (rel == null) throw new UpdateRefused(px ?? "묶음 안 이름이 이상해요");
+                    string problem; var rel = MapEntry(e.FullName, out problem);
+                    if (rel == null) throw new UpdateRefused(problem ?? "묶음 안 이름이 이상해요");
                     if (rel.Length == 0) continue;
                     // The dictionary ignores case, so "SoundDeck.exe" and "soundDeck.exe" count as
                     // duplicates, just as Windows would treat them.
