@@ -58,11 +58,11 @@ namespace SoundDeck
                 // If keys are already suspended by a listening recorder, the dialog leaves them
                 // alone, so closing it cannot turn shortcuts back on mid-recording; the finally
                 // resumes them even if ShowDialog throws.
-                bool was = recording;
-                if (!was) SuspendKeys(true, true);
+                bool wasRecording = recording;
+                if (!wasRecording) SuspendKeys(true, true);
                 bool? ok;
                 try { ok = dlg.ShowDialog(this); }
-                finally { if (!was) SuspendKeys(false, true); }
+                finally { if (!wasRecording) SuspendKeys(false, true); }
                 // Only an explicit OK stages the file; a cancelled dialog keeps any file picked
                 // earlier.
                 if (ok == true)
@@ -178,8 +178,8 @@ namespace SoundDeck
             if (heldBack != null) keyProblem.Child = ProblemLine(heldBack, null);
             panel.Children.Add(keyProblem);
 
-            var ownRow = new DockPanel { Margin = new Thickness(0, 26, 0, 0) };
-            ownRow.LastChildFill = false;
+            var buttonRow = new DockPanel { Margin = new Thickness(0, 26, 0, 0) };
+            buttonRow.LastChildFill = false;
             var remove = Ui.Btn("목록에서 빼기", "BtnDanger", delegate
             {
                 // The sheet is closed before the clip is removed.
@@ -188,7 +188,7 @@ namespace SoundDeck
             }, "\uE74D");
             remove.Margin = new Thickness(-10, 0, 0, 0);
             DockPanel.SetDock(remove, Dock.Left);
-            ownRow.Children.Add(remove);
+            buttonRow.Children.Add(remove);
             var save = Ui.Btn("저장", "BtnPrimary", delegate
             {
                 // Checks run before any change, so an empty name or a failed copy leaves the clip
@@ -234,13 +234,13 @@ namespace SoundDeck
             }, "\uE73E");
             save.MinWidth = 88;
             DockPanel.SetDock(save, Dock.Right);
-            ownRow.Children.Add(save);
+            buttonRow.Children.Add(save);
             // Cancel only closes the sheet; the staged file and key are dropped with it.
             var cancel = Ui.Btn("취소", null, CloseSheet, null);
             cancel.Margin = new Thickness(0, 0, 8, 0);
             DockPanel.SetDock(cancel, Dock.Right);
-            ownRow.Children.Add(cancel);
-            panel.Children.Add(ownRow);
+            buttonRow.Children.Add(cancel);
+            panel.Children.Add(buttonRow);
             // 이름 칸에서 Enter 를 누르면 저장한다
             name.KeyDown += delegate(object s, KeyEventArgs e)
             {

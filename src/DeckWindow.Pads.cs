@@ -57,9 +57,9 @@ namespace SoundDeck
             var tile = new Border { Width = 56, Height = 56, CornerRadius = new CornerRadius(28), Background = Ui.B("Wall"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Child = Ui.Glyph("\uE8D6", 24, "Ink") };
             ((System.Windows.Controls.TextBlock)tile.Child).HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             center.Children.Add(tile);
-            var t2 = Ui.T("소리를 추가해 보세요", 20, "Ink", true);
-            t2.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; t2.Margin = new Thickness(0, 16, 0, 8);
-            center.Children.Add(t2);
+            var heading = Ui.T("소리를 추가해 보세요", 20, "Ink", true);
+            heading.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; heading.Margin = new Thickness(0, 16, 0, 8);
+            center.Children.Add(heading);
             var sub = Ui.T("MP3, WAV 파일을 이 칸에 끌어 놓거나 [소리 추가]를 누르세요. 처음 10개는 Alt + 1 부터 Alt + 0 까지 단축키가 저절로 붙어요.", 15, "Ink2", false);
             sub.TextAlignment = TextAlignment.Center; sub.LineHeight = 22;
             center.Children.Add(sub);
@@ -77,14 +77,14 @@ namespace SoundDeck
             var ov = new Grid();
             var dash2 = new System.Windows.Shapes.Rectangle { Stroke = Ui.B("Accent"), StrokeThickness = 2, StrokeDashArray = new System.Windows.Media.DoubleCollection { 4, 3 }, RadiusX = 14, RadiusY = 14 };
             ov.Children.Add(dash2);
-            var c2 = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            var t = Ui.Glyph("\uE896", 28, "AccentInk"); t.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            c2.Children.Add(t);
-            var t3 = Ui.T("여기에 놓으면 소리로 추가돼요", 20, "AccentInk", true); t3.Margin = new Thickness(0, 12, 0, 4); t3.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            c2.Children.Add(t3);
-            var t4 = Ui.T("MP3, WAV, M4A, WMA 파일", 14, "AccentInk", false); t4.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            c2.Children.Add(t4);
-            ov.Children.Add(c2);
+            var dropCenter = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var dropGlyph = Ui.Glyph("\uE896", 28, "AccentInk"); dropGlyph.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            dropCenter.Children.Add(dropGlyph);
+            var dropHeading = Ui.T("여기에 놓으면 소리로 추가돼요", 20, "AccentInk", true); dropHeading.Margin = new Thickness(0, 12, 0, 4); dropHeading.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            dropCenter.Children.Add(dropHeading);
+            var dropFormats = Ui.T("MP3, WAV, M4A, WMA 파일", 14, "AccentInk", false); dropFormats.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            dropCenter.Children.Add(dropFormats);
+            ov.Children.Add(dropCenter);
             dropOverlay.Child = ov;
             padsHost.Children.Add(dropOverlay);
         }
@@ -223,7 +223,7 @@ namespace SoundDeck
             // Problems are ranked: missing file first, then an engine error for this Id, then a
             // hotkey problem, and only that last case sets hotkeyProblem.
             if (FileMissing(c)) problem = "파일을 찾을 수 없어요";
-            else if (engine.Errors.TryGetValue(c.Id, out var oerr)) problem = oerr;
+            else if (engine.Errors.TryGetValue(c.Id, out var engineError)) problem = engineError;
             else
             {
                 problem = HotkeyProblem(Actions.ClipAction(c));

@@ -161,8 +161,8 @@ namespace SoundDeck {
  appState = Ui.T("", 13, "Ink2", true); appState.VerticalAlignment = VerticalAlignment.Center; stateRow.Children.Add(appState);
  appName = Ui.Line("", 16, "Ink", true);
  // The state lamp and text sit on the same line right after the app name.
- var dup = new StackPanel { Orientation = Orientation.Horizontal };
- dup.Children.Add(appName); dup.Children.Add(stateRow); info.Children.Add(dup);
+ var nameLine = new StackPanel { Orientation = Orientation.Horizontal };
+ nameLine.Children.Add(appName); nameLine.Children.Add(stateRow); info.Children.Add(nameLine);
  songLine = Ui.Line("", 14, "Ink2", false); songLine.Margin = new Thickness(0, 3, 0, 0); info.Children.Add(songLine);
 
  // Stays collapsed until ShowMusicNote gets a non-empty message.

@@ -137,9 +137,8 @@ namespace SoundDeck
             // Unavailable simulates a session list that cannot be read at all, which is different
             // from an empty list (tested next).
             var blocked = new FakeMedia { Unavailable = true };   // 목록을 끝내 못 읽음(예: AppLocker)
-            var cant = blocked.Controller();
-            var r2 = await cant.ExecuteAsync("auto", "", MusicCommand.Toggle);
-            check(!r2.Ok && r2.Message.Contains("미디어 키"), "음악 앱 목록을 못 읽으면 미디어 키를 권함");
+            var unreadable = await blocked.Controller().ExecuteAsync("auto", "", MusicCommand.Toggle);
+            check(!unreadable.Ok && unreadable.Message.Contains("미디어 키"), "음악 앱 목록을 못 읽으면 미디어 키를 권함");
             var silentMedia = await new FakeMedia().Controller().ExecuteAsync("auto", "", MusicCommand.Toggle);
             check(!silentMedia.Ok && silentMedia.Message.Contains("켜진 음악 앱이 없어요"), "켜진 음악 앱이 없으면 알림");
 

@@ -88,15 +88,15 @@ namespace SoundDeck
             pauseAllBtn.Margin = new Thickness(0, 0, 8, 0);
             DockPanel.SetDock(pauseAllBtn, Dock.Right);
             soundsHead.Children.Add(pauseAllBtn);
-            var names = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            var headingRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             var soundsTitle = Ui.T("소리", 17, "Ink", true);
             AutomationProperties.SetHeadingLevel(soundsTitle, AutomationHeadingLevel.Level2);
-            names.Children.Add(soundsTitle);
+            headingRow.Children.Add(soundsTitle);
             countText = Ui.T("", 14, "Ink2");
             countText.Margin = new Thickness(8, 0, 0, 0);
             countText.VerticalAlignment = VerticalAlignment.Center;
-            names.Children.Add(countText);
-            soundsHead.Children.Add(names);
+            headingRow.Children.Add(countText);
+            soundsHead.Children.Add(headingRow);
             mainView.Children.Add(soundsHead);
 
             BuildPadsArea();

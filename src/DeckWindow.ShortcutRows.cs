@@ -214,12 +214,12 @@ namespace SoundDeck
         internal bool SystemFree(KeyCombo k)
         {
             if (handle == IntPtr.Zero || hotkeys == null || k.IsNone) return true;
-            var keepZone = recording;
-            if (!keepZone) hotkeys.Clear();
+            var wasRecording = recording;
+            if (!wasRecording) hotkeys.Clear();
             try { return HotkeyHost.IsFreeInSystem(handle, k); }
             finally
             {
-                if (!keepZone)
+                if (!wasRecording)
                 {
                     recording = false;
                     hotkeys.Apply(SettingsStore.AllBindings(settings), settings.HotkeysOn, "app.hotkeys", a => SettingsStore.NameOf(settings, a));

@@ -66,13 +66,13 @@ namespace SoundDeck
             check(UpdateReadyText("2.1.1") == "새 판 2.1.1 을 받아 두었어요. 다음에 켤 때 바뀌어요.",
                   "상태 줄 글: " + UpdateReadyText("2.1.1"));
             // 알림의 만든 시각 모양
-            DateTime tx;
+            DateTime created;
             // Only the full UTC form ending in Z parses, and the result must come back with
             // DateTimeKind.Utc. A date alone, a form with an offset, and null are all refused, so
             // created times stay comparable as UTC instants.
-            check(Updater.TryCreated(T1, out tx) && tx == new DateTime(2026, 11, 28, 12, 0, 0, DateTimeKind.Utc) &&
-                  !Updater.TryCreated("2026-11-28", out tx) && !Updater.TryCreated("2026-11-28T12:00:00+09:00", out tx) &&
-                  !Updater.TryCreated(null, out tx),
+            check(Updater.TryCreated(T1, out created) && created == new DateTime(2026, 11, 28, 12, 0, 0, DateTimeKind.Utc) &&
+                  !Updater.TryCreated("2026-11-28", out created) && !Updater.TryCreated("2026-11-28T12:00:00+09:00", out created) &&
+                  !Updater.TryCreated(null, out created),
                   "만든 시각은 2026-11-28T12:00:00Z 모양만");
             // IdnMapping.GetAscii returns the input unchanged only when the host is already plain
             // ASCII. This check therefore holds as long as the notice host needs no punycode form.
@@ -564,13 +564,13 @@ namespace SoundDeck
                     // Lowers the shared retry count before rolling back against a locked .old; it
                     // is restored after the check and again in finally.
                     Updater.RollbackTries = 3;
-                    bool locked1, keptNew;
+                    bool rolledBackWhileLocked, keptNew;
                     string text;
                     // Opening with FileShare.Read blocks rename and delete of .old by others until
                     // the stream is disposed, so the rollback cannot move it back.
                     using (var locked = new FileStream(witness + ".old", FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        locked1 = Updater.Rollback(applied);
+                        rolledBackWhileLocked = Updater.Rollback(applied);
                         // After a failed rollback the new exe must still be there, .old and the
                         // marker must remain, and no .failed-* or .restore-* leftovers are
                         // allowed. The program stays startable and the next start can try again.
@@ -583,7 +583,7 @@ namespace SoundDeck
                         // and must tell the user how to rename by hand.
                         text = Updater.ManualFixText(accRoot);
                     }
-                    check(applied != null && !locked1 && keptNew &&
+                    check(applied != null && !rolledBackWhileLocked && keptNew &&
                           text.Contains("SoundDeck.exe.old 이름을 SoundDeck.exe 로 바꿔 주세요"),
                           "되돌리는 동안 .old 가 잠기면: SoundDeck.exe 를 없애지 않고 .old·표시도 그대로 · 상태 줄 글: " + text);
                     // Same applied result, lock released: the second try must complete the
@@ -612,7 +612,7 @@ namespace SoundDeck
                     // Changes one staged file after staging.
                     File.WriteAllText(guideFile, "누가 바꿈");
                     // ready.txt 의 해시도 바꾼 파일에 맞춰 준다 — 목록 검사만 남는 경우를 겨냥
-                    string[] seenNow = File.ReadAllLines(Path.Combine(updDir, "ready.txt")).Select(l =>
+                    string[] readyLines = File.ReadAllLines(Path.Combine(updDir, "ready.txt")).Select(l =>
                         l.EndsWith("\t사용안내.txt")
                             ? "file=" + Updater.Sha256File(guideFile) + "\t" +
                               new FileInfo(guideFile).Length + "\t사용안내.txt"
@@ -620,7 +620,7 @@ namespace SoundDeck
                     // Each ready.txt line is file=<sha256>, tab, size, tab, name. Rewriting the
                     // guide's line to match the changed file leaves only the signed file list to
                     // catch it.
-                    File.WriteAllLines(Path.Combine(updDir, "ready.txt"), seenNow);
+                    File.WriteAllLines(Path.Combine(updDir, "ready.txt"), readyLines);
                     applied = Updater.Apply(accRoot, "2.0.0", witness, keyGood, out why, out noteWas);
                     // The tampered staged version must not be applied, and its folder must be
                     // removed.

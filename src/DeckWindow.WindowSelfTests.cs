@@ -104,17 +104,17 @@ namespace SoundDeck
         "아주 옛 설정도 읽음(겹쳐 재생이 기본)");
 
       // 이 폴더 설정 파일을 실제로 옮겨 봐요. 파일은 읽기만 해요.
-      string xml = Path.Combine(AppInfo.Root, "settings.xml");
+      string xmlPath = Path.Combine(AppInfo.Root, "settings.xml");
       // Reads the settings.xml beside the program, if one exists. SHA-256 hashes taken before Read
       // and after Upgrade must match, which shows that reading and upgrading never write the file.
-      if (File.Exists(xml))
+      if (File.Exists(xmlPath))
       {
-        string before = Convert.ToBase64String(SHA256.Create().ComputeHash(File.ReadAllBytes(xml)));
+        string before = Convert.ToBase64String(SHA256.Create().ComputeHash(File.ReadAllBytes(xmlPath)));
         string err;
-        Settings real = SettingsStore.Read(xml, out err);
+        Settings real = SettingsStore.Read(xmlPath, out err);
         int old = real.Version;
         SettingsStore.Upgrade(real);
-        string after = Convert.ToBase64String(SHA256.Create().ComputeHash(File.ReadAllBytes(xml)));
+        string after = Convert.ToBase64String(SHA256.Create().ComputeHash(File.ReadAllBytes(xmlPath)));
         lines.Add("INFO 이 폴더 settings.xml: 판 " + old + " → 2, 소리 " + real.Clips.Count + "개 [" +
                   string.Join(", ", real.Clips.Select(c => c.Combo.Label)) +
                   "], 전체 볼륨 " + Math.Round(real.Master * 100) + "%, 음악 " +
@@ -186,31 +186,31 @@ namespace SoundDeck
     void RunHotkeyTests(Action<bool, string> check, List<string> lines)
     {
         // 다른 프로그램이 쓰지 않는 키를 골라요.
-        List<int> files = new List<int>();
+        List<int> freeKeys = new List<int>();
         // Scans A to Z with Ctrl+Alt+Shift and keeps the first four keys no other program holds.
         // Without four, the test cannot proceed and throws.
-        for (int k = 0x41; k <= 0x5A && files.Count < 4; k++)
+        for (int k = 0x41; k <= 0x5A && freeKeys.Count < 4; k++)
         {
           if (HotkeyHost.IsFreeInSystem(handle, new KeyCombo(k, KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift)))
-            files.Add(k);
+            freeKeys.Add(k);
           else
             lines.Add("INFO Ctrl+Alt+Shift+" + (char)k + " 는 다른 프로그램이 씀");
         }
-        if (files.Count < 4) throw new Exception("시험용 단축키를 찾지 못했어요");
-        KeyCombo file1 = new KeyCombo(files[0], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
-        KeyCombo file2 = new KeyCombo(files[1], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
-        KeyCombo pause = new KeyCombo(files[2], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
-        KeyCombo toggle = new KeyCombo(files[3], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
+        if (freeKeys.Count < 4) throw new Exception("시험용 단축키를 찾지 못했어요");
+        KeyCombo key1 = new KeyCombo(freeKeys[0], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
+        KeyCombo key2 = new KeyCombo(freeKeys[1], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
+        KeyCombo stopAll = new KeyCombo(freeKeys[2], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
+        KeyCombo toggle = new KeyCombo(freeKeys[3], KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
 
         // Starts from an empty setup with every action cleared, so exactly four keys are expected:
         // two clips, stop-all and the hotkeys toggle.
         settings.Clips.Clear();
         foreach (string a in Actions.All) settings.Set(a, KeyCombo.None);
-        Clip b = new Clip { Name = "시험 하나", File = "x.wav", Combo = file1 };
-        Clip c = new Clip { Name = "시험 둘", File = "x.wav", Combo = file2 };
+        Clip b = new Clip { Name = "시험 하나", File = "x.wav", Combo = key1 };
+        Clip c = new Clip { Name = "시험 둘", File = "x.wav", Combo = key2 };
         settings.Clips.Add(b);
         settings.Clips.Add(c);
-        settings.Set("sounds.stopAll", pause);
+        settings.Set("sounds.stopAll", stopAll);
         settings.Set("app.hotkeys", toggle);
         settings.HotkeysOn = true;
         RegisterKeys(true);
@@ -218,10 +218,10 @@ namespace SoundDeck
           "단축키 4개를 전역으로 걸음");
         // A key this window just registered must no longer test as free, which proves the
         // registration is real.
-        check(!HotkeyHost.IsFreeInSystem(handle, file1), "건 키는 다른 곳에서 못 씀(진짜 등록 확인)");
+        check(!HotkeyHost.IsFreeInSystem(handle, key1), "건 키는 다른 곳에서 못 씀(진짜 등록 확인)");
 
         SetHotkeysOn(false);
-        check(hotkeys.Count == 1 && hotkeys.Has("app.hotkeys") && HotkeyHost.IsFreeInSystem(handle, file1)
+        check(hotkeys.Count == 1 && hotkeys.Has("app.hotkeys") && HotkeyHost.IsFreeInSystem(handle, key1)
               && offBar.Visibility == Visibility.Visible,
           "단축키 끄기: 켜기/끄기 키 하나만 남고 나머지는 풀림 · 꺼짐 띠");
         bool handled = false;
@@ -231,14 +231,14 @@ namespace SoundDeck
         check(handled && settings.HotkeysOn && hotkeys.Count == 4 && offBar.Visibility == Visibility.Collapsed,
           "꺼진 상태에서 켜기/끄기 키로 다시 켬");
 
-        // Gives both clips file1. The second clip must be flagged, with a message naming the first
+        // Gives both clips key1. The second clip must be flagged, with a message naming the first
         // clip.
-        c.Combo = file1;
+        c.Combo = key1;
         RegisterKeys(true);
         check(hotkeys.Problems.ContainsKey(Actions.ClipAction(c))
               && hotkeys.Problems[Actions.ClipAction(c)].Contains("시험 하나"),
           "같은 키 두 개면 겹친다고 표시");
-        c.Combo = file2;
+        c.Combo = key2;
         RegisterKeys(true);
 
         // A separate native window registers a fifth free key under id 77 with MOD_NOREPEAT
@@ -249,7 +249,7 @@ namespace SoundDeck
         for (int k = 0x41; k <= 0x5A; k++)
         {
           KeyCombo candidate = new KeyCombo(k, KeyCombo.Ctrl | KeyCombo.Alt | KeyCombo.Shift);
-          if (!files.Contains(k) && HotkeyHost.IsFreeInSystem(handle, candidate)) { taken = candidate; break; }
+          if (!freeKeys.Contains(k) && HotkeyHost.IsFreeInSystem(handle, candidate)) { taken = candidate; break; }
         }
         Native.RegisterHotKey(native.Handle, 77, (uint)(taken.Mods | 0x4000), (uint)taken.Key);
         check(!HotkeyHost.IsFreeInSystem(handle, taken), "다른 프로그램이 쓰는 키를 알아봄");
@@ -267,18 +267,18 @@ namespace SoundDeck
         // start from four registered keys.
         Native.UnregisterHotKey(native.Handle, 77);
         native.DestroyHandle();
-        b.Combo = file1;
+        b.Combo = key1;
         RegisterKeys(true);
 
-        // file2 belongs to clip c, so the assignment is refused, and the row offers to move the
+        // key2 belongs to clip c, so the assignment is refused, and the row offers to move the
         // key from c.
-        check(!TryAssign("music.next", file2)
+        check(!TryAssign("music.next", key2)
               && rowProblems["music.next"].MoveFrom == Actions.ClipAction(c)
               && settings.Get("music.next").IsNone,
           "단축키 설정: 다른 동작과 겹치면 거절하고 [여기로 옮기기]");
         // MoveKey clears the key on c and gives it to music.next, which is then registered.
-        MoveKey(Actions.ClipAction(c), "music.next", file2);
-        check(settings.Get("music.next").Same(file2) && c.Combo.IsNone
+        MoveKey(Actions.ClipAction(c), "music.next", key2);
+        check(settings.Get("music.next").Same(key2) && c.Combo.IsNone
               && hotkeys.Has("music.next"), "여기로 옮기기: 키가 옮겨 가고 원래 쪽은 없음");
 
         // Assigning None always succeeds and unregisters the action.
@@ -290,15 +290,15 @@ namespace SoundDeck
         check(shortcutsView.Visibility == Visibility.Visible
               && recorders.ContainsKey("music.toggle") && recorders.ContainsKey(Actions.ClipAction(b)),
           "단축키 설정 화면에 모든 동작과 소리가 있음");
-        KeyRecorder bar = recorders["sounds.pauseAll"];
+        KeyRecorder recorder = recorders["sounds.pauseAll"];
         // Recording unregisters every global key, so the keys pressed while recording do not fire
         // actions.
-        bar.Start();
+        recorder.Start();
         check(recording && hotkeys.Count == 0,
           "키를 기록하는 동안에는 전역 단축키를 잠시 풂(누른 키가 소리를 내지 않게)");
         // Finish ends recording, saves the combo and registers the keys again.
-        bar.Finish(file2);
-        check(!recording && settings.Get("sounds.pauseAll").Same(file2) && hotkeys.Has("sounds.pauseAll"),
+        recorder.Finish(key2);
+        check(!recording && settings.Get("sounds.pauseAll").Same(key2) && hotkeys.Has("sounds.pauseAll"),
           "기록한 키가 저장되고 다시 걸림");
 
         // Leaves the main view with no clips and no actions, so nothing stays registered after the
@@ -423,13 +423,13 @@ namespace SoundDeck
       }
       settings.Set("sounds.stopAll", key);
       RegisterKeys(true);
-      // percent records whether the key registered before minimising. It also appears in the
+      // registered records whether the key registered before minimising. It also appears in the
       // message, so a failure shows which condition broke.
-      bool percent = hotkeys.Has("sounds.stopAll");
+      bool registered = hotkeys.Has("sounds.stopAll");
 
       WindowState = WindowState.Minimized;
-      check(percent && !IsVisible && hotkeys.Has("sounds.stopAll"),
-        "최소화하면 숨고 단축키는 그대로 (걸림 " + percent + ", 보임 " + IsVisible + ", 상태 " + WindowState + ")");
+      check(registered && !IsVisible && hotkeys.Has("sounds.stopAll"),
+        "최소화하면 숨고 단축키는 그대로 (걸림 " + registered + ", 보임 " + IsVisible + ", 상태 " + WindowState + ")");
 
       ShowDeck();
       // Close must only hide the window, so the hotkey stays registered afterwards.

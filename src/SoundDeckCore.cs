@@ -114,7 +114,7 @@ namespace SoundDeck
                 // This combo goes to music.toggle only when the app flag was on and no clip that
                 // has a key already uses the same combo. For example, a clip with Key 0x20 and
                 // Modifiers 1 makes altTaken true, so toggle gets None.
-                KeyCombo alt = new KeyCombo(0x20, 1);
+                KeyCombo alt = new KeyCombo(0x20, KeyCombo.Alt);
                 bool altTaken = s.Clips.Any(c => c.Key != 0 && c.Combo.Same(alt));
                 // Existing bindings are dropped and every action is set to None first, so after
                 // migration only music.toggle can hold a combo.
@@ -348,26 +348,26 @@ namespace SoundDeck
             DeckWindow empty = Make(Demo(false), new FakeMedia());
             made.Add(Save(empty, 1000, 740, 1, dir, "후-빈상태.png"));
 
-            DeckWindow m1 = make(); m1.ShowShortcuts();
-            made.Add(Save(m1, 1000, 740, 1, dir, "후-단축키설정.png"));
+            DeckWindow shortcuts = make(); shortcuts.ShowShortcuts();
+            made.Add(Save(shortcuts, 1000, 740, 1, dir, "후-단축키설정.png"));
 
-            DeckWindow m2 = make(); m2.ShowShortcuts();
-            m2.rowProblems["music.next"] = new DeckWindow.RowProblem { Text = "‘박수’ 단축키와 겹쳐요.", MoveFrom = Actions.ClipAction(m2.settings.Clips[0]), Combo = new KeyCombo(0x31, 1) };
-            m2.rowProblems["music.prev"] = new DeckWindow.RowProblem { Text = "다른 프로그램이 이 키(Alt + Z)를 쓰고 있어요. 다른 키를 골라 주세요." };
+            DeckWindow conflicts = make(); conflicts.ShowShortcuts();
+            conflicts.rowProblems["music.next"] = new DeckWindow.RowProblem { Text = "‘박수’ 단축키와 겹쳐요.", MoveFrom = Actions.ClipAction(conflicts.settings.Clips[0]), Combo = new KeyCombo(0x31, KeyCombo.Alt) };
+            conflicts.rowProblems["music.prev"] = new DeckWindow.RowProblem { Text = "다른 프로그램이 이 키(Alt + Z)를 쓰고 있어요. 다른 키를 골라 주세요." };
             // The problems are set before BuildShortcutsPage so the rebuilt page shows them.
             // Starting a recorder shows the key-capture state.
-            m2.BuildShortcutsPage(null); m2.recorders["sounds.pauseAll"].Start();
-            made.Add(Save(m2, 1000, 740, 1, dir, "후-충돌오류.png"));
+            conflicts.BuildShortcutsPage(null); conflicts.recorders["sounds.pauseAll"].Start();
+            made.Add(Save(conflicts, 1000, 740, 1, dir, "후-충돌오류.png"));
 
-            DeckWindow m3 = make(); m3.OpenMusicPicker();
-            made.Add(Save(m3, 1000, 740, 1, dir, "후-음악앱고르기.png"));
+            DeckWindow picker = make(); picker.OpenMusicPicker();
+            made.Add(Save(picker, 1000, 740, 1, dir, "후-음악앱고르기.png"));
 
             // The target app differs from the only fake session's process name, which Spotify.exe
             // is.
             Settings ms = Demo(true); ms.MusicTarget = "app:melon"; ms.MusicTargetName = "멜론";
-            DeckWindow m4 = Make(ms, DemoMusic(false));
-            m4.SetStatus("‘멜론’ 앱이 꺼져 있어요. 앱을 켜고 곡을 한 번 틀어 주세요.", "warn");
-            made.Add(Save(m4, 1000, 740, 1, dir, "후-음악앱꺼짐.png"));
+            DeckWindow appOff = Make(ms, DemoMusic(false));
+            appOff.SetStatus("‘멜론’ 앱이 꺼져 있어요. 앱을 켜고 곡을 한 번 틀어 주세요.", "warn");
+            made.Add(Save(appOff, 1000, 740, 1, dir, "후-음악앱꺼짐.png"));
 
             DeckWindow edit = make(); edit.ShowEditSheet(edit.settings.Clips[2]);
             made.Add(Save(edit, 1000, 740, 1, dir, "후-편집.png"));
@@ -376,8 +376,8 @@ namespace SoundDeck
             made.Add(Save(drop, 1000, 740, 1, dir, "후-끌어놓기.png"));
 
             Settings off = Demo(true); off.HotkeysOn = false;
-            DeckWindow m5 = Make(off, DemoMusic(false)); m5.SetStatus("단축키를 껐어요. 키보드는 평소처럼 써져요.", null);
-            made.Add(Save(m5, 1000, 740, 1, dir, "후-단축키꺼짐.png"));
+            DeckWindow keysOff = Make(off, DemoMusic(false)); keysOff.SetStatus("단축키를 껐어요. 키보드는 평소처럼 써져요.", null);
+            made.Add(Save(keysOff, 1000, 740, 1, dir, "후-단축키꺼짐.png"));
 
             DeckWindow rm = make();
             { Clip doomed = rm.settings.Clips[5]; rm.settings.Clips.Remove(doomed); rm.RebuildPads(); rm.ShowToast("‘마무리 음악’ 소리를 목록에서 뺐어요.", "되돌리기", null); }
