@@ -390,14 +390,14 @@ namespace SoundDeck
             // 새 판 — 빈 상태·화면·상태줄 셋 다.
             DeckWindow anew = Make(Demo(false), new FakeMedia());
             made.Add(Save(anew, 1000, 740, 1, dir, "2.1-처음켠모습.png"));
-            DeckWindow up1 = make(); up1.SetStatus(DeckWindow.UpdateReadyText("2.1.1"), null);
-            made.Add(Save(up1, 1000, 740, 1, dir, "2.1-새판받아둠.png"));
-            DeckWindow up2 = make(); up2.SetStatus(DeckWindow.UpdateReadyText("2.1.1"), null);
-            made.Add(Save(up2, 720, 560, 1, dir, "2.1-새판받아둠-좁은창.png"));
-            DeckWindow up3 = make(); up3.SetStatus("새 판 " + Ko.Euro("2.1.0") + " 바뀌었어요.", null);
-            made.Add(Save(up3, 1000, 740, 1, dir, "2.1-바뀐직후.png"));
-            DeckWindow up4 = make(); up4.SetStatus("새 판 " + Ko.Eul("2.1.1") + " 켜지 못해 지금 판으로 켰어요.", "warn");
-            made.Add(Save(up4, 1000, 740, 1, dir, "2.1-새판못켬.png"));
+            DeckWindow ready = make(); ready.SetStatus(DeckWindow.UpdateReadyText("2.1.1"), null);
+            made.Add(Save(ready, 1000, 740, 1, dir, "2.1-새판받아둠.png"));
+            DeckWindow readyNarrow = make(); readyNarrow.SetStatus(DeckWindow.UpdateReadyText("2.1.1"), null);
+            made.Add(Save(readyNarrow, 720, 560, 1, dir, "2.1-새판받아둠-좁은창.png"));
+            DeckWindow updated = make(); updated.SetStatus("새 판 " + Ko.Euro("2.1.0") + " 바뀌었어요.", null);
+            made.Add(Save(updated, 1000, 740, 1, dir, "2.1-바뀐직후.png"));
+            DeckWindow failedToStart = make(); failedToStart.SetStatus("새 판 " + Ko.Eul("2.1.1") + " 켜지 못해 지금 판으로 켰어요.", "warn");
+            made.Add(Save(failedToStart, 1000, 740, 1, dir, "2.1-새판못켬.png"));
 
             // Written only after every render succeeds, one description per line.
             File.WriteAllLines(Path.Combine(dir, "사진목록.txt"), made);
